@@ -381,7 +381,7 @@ namespace solsaVex.ExternalApi
         /// </summary>
         public TerminalInfo GetTerminalInformations()
         {
-            var request = CreateRequest(_host + "v1/terminals", "GET", false);
+            var request = CreateRequest(_host + "v1/terminals", "GET", true);
             return GetJson<TerminalInfo>(request);
         }
 

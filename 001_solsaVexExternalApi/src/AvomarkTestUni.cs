@@ -13,7 +13,7 @@ namespace solsaVex.ExternalApi
     [TestClass]
     public class AvomarkTestUni
     {
-        const string Host = "https://api360.avomark.fr"; // instance de test
+        static readonly string Host = Environment.GetEnvironmentVariable("AVOMARK_HOST") ?? "https://api360.avomark.fr"; // instance de test
         const string Username = "loy_demo";
         const string Password = "";
         const string Terminal = "9484"; // identifiant du terminal : requis pour un refresh token

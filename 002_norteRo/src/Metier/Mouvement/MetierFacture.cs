@@ -855,7 +855,7 @@ ORDER BY no_mvtmagasin, mm.no_magasin, no_mvtdet", StringSQL.GenerationIN(_DicMv
                             0,
                             "",
                             "",
-                            false, new long?(data.DataReader.GetInt64(data.DataReader.GetOrdinal("no_mvtdet"))), null));
+                            false, data.DataReader.IsDBNull(data.DataReader.GetOrdinal("no_mvtdet")) ? null : new long?(data.DataReader.GetInt64(data.DataReader.GetOrdinal("no_mvtdet"))), null));
                     });
                 }
 
