@@ -101,6 +101,15 @@ namespace norteRo.Tests
         }
 
         [TestMethod]
+        public void UniteMetriqueConvertie()
+        {
+            long vente = Vente(false, Ligne120, ("esp", 120m));
+            Sql("WITH lp AS (INSERT INTO libelleproduit (libelle, unite, tailleenvente) VALUES ('Café', '1', 250) RETURNING no_libelleproduit) UPDATE detvte SET qt_vte = 2, no_libelleproduit = lp.no_libelleproduit FROM lp WHERE no_ligvte = @p0", vente);
+            MetierFacture facture = Facturer(Contexte(), "no_membre", "ligvte", new[] { vente });
+            Assert.AreEqual("500 g", Sql("SELECT qt_vte::float || ' ' || unite FROM facturelig JOIN facturelien USING(no_facturelien) WHERE no_facture = @p0", Id(facture)));
+        }
+
+        [TestMethod]
         public void AcompteCreditEtEspecesHorsTaxe()
         {
             var ctx = Contexte();

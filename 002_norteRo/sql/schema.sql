@@ -70,7 +70,7 @@ CREATE TABLE detmvt (no_detmvt bigserial PRIMARY KEY, no_ligmvt bigint, no_artic
 CREATE TABLE entvte (no_entvte bigserial PRIMARY KEY, no_magasin bigint, date_vte timestamp);
 CREATE TABLE ligvte (no_ligvte bigserial PRIMARY KEY, no_entvte bigint, modeecole boolean NOT NULL DEFAULT false);
 CREATE TABLE detvte (no_detvte bigserial PRIMARY KEY, no_ligvte bigint, no_article bigint,
-  no_libelleproduit bigint, no_classification bigint, date_vte timestamp, maj integer NOT NULL DEFAULT 0,
+  no_libelleproduit bigint, no_classification bigint, date_vte date, maj integer NOT NULL DEFAULT 0,
   code text, code_tva text, garantielegale text, garantiedure text, service boolean NOT NULL DEFAULT false,
   qt_vte numeric(15,4) NOT NULL DEFAULT 0, pv numeric(15,4) NOT NULL DEFAULT 0,
   pvuht numeric(15,4) NOT NULL DEFAULT 0, pvtht numeric(15,4) NOT NULL DEFAULT 0,
