@@ -296,8 +296,7 @@ namespace RepGestionBase.BDDObjet
         {
             return contexte.Executer(sql, cmd =>
             {
-                for (int i = 0; i < valeurs.Count; i++)
-                    cmd.Parameters.AddWithValue("p" + i, valeurs[i] ?? DBNull.Value);
+                Instruction.Parametres(cmd, valeurs);
                 return action(cmd);
             });
         }

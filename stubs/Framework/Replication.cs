@@ -52,10 +52,16 @@ namespace RepGestionBase.Replication
         {
             using (var cmd = new NpgsqlCommand(sql, cnx, tx))
             {
-                foreach (object valeur in valeurs)
-                    cmd.Parameters.AddWithValue("p" + cmd.Parameters.Count, valeur ?? DBNull.Value);
+                Parametres(cmd, valeurs);
                 return cmd.ExecuteScalar();
             }
+        }
+
+        /// <summary>Lie les valeurs aux paramètres @p0, @p1... (NULL pour null).</summary>
+        internal static void Parametres(NpgsqlCommand cmd, IEnumerable<object> valeurs)
+        {
+            foreach (object valeur in valeurs)
+                cmd.Parameters.AddWithValue("p" + cmd.Parameters.Count, valeur ?? DBNull.Value);
         }
     }
 
