@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using norteRo.Metier.Mouvement;
 using norteRo.Utilitaire;
+using Npgsql;
 using RepGestionBase;
 using RepGestionBase.BDDObjet;
 using solsaVex.ExternalApi;
@@ -73,6 +74,11 @@ Console.WriteLine($"ParametreCtrlNegatif relu : Filtre « {ParametreCtrlNegatif.
 void Afficher(string titre, MetierFacture f)
 {
     Console.WriteLine($"{titre} {f.Racine["no_facture"]} : HT {f.Racine["pvtht"]} TVA {f.Racine["tva"]} TTC {f.Racine["pvtttc"]} net {f.Racine["montantnet"]} par taux {f.Racine["montantpartaux"]}");
-    ctx.SQLReader("SELECT l.nligne, l.libelleproduit, l.qt_vte, l.pvtttc FROM facturelig l JOIN facturelien USING(no_facturelien) WHERE no_facture = " + f.Racine["no_facture"] + " ORDER BY nligne",
-        r => Console.WriteLine($"  ligne {r.DataReader.GetInt32(0)} : {r.DataReader.GetString(1)} × {r.DataReader.GetDecimal(2)} = {r.DataReader.GetDecimal(3)}"));
+    using var cnx = new NpgsqlConnection(ContexteMetier.ChaineParDefaut);
+    cnx.Open();
+    using var cmd = new NpgsqlCommand("SELECT l.nligne, l.libelleproduit, l.qt_vte, l.pvtttc FROM facturelig l JOIN facturelien USING(no_facturelien) WHERE no_facture = @p0 ORDER BY nligne", cnx);
+    cmd.Parameters.AddWithValue("p0", f.Racine["no_facture"]);
+    using var r = cmd.ExecuteReader();
+    while (r.Read())
+        Console.WriteLine($"  ligne {r.GetInt32(0)} : {r.GetString(1)} × {r.GetDecimal(2)} = {r.GetDecimal(3)}");
 }
