@@ -14,7 +14,12 @@ if [ -z "$(ls /usr/lib/postgresql 2>/dev/null)" ]; then
 fi
 version=$(ls /usr/lib/postgresql | sort -n | tail -1)
 pg_lsclusters -h | grep -q "^$version *main" || pg_createcluster "$version" main
-pg_ctlcluster "$version" main start 2>/dev/null || true
+read -r port donnees < <(pg_lsclusters -h | awk -v v="$version" '$1 == v && $2 == "main" { print $3, $6 }')
+if ! pg_isready -q -h /var/run/postgresql -p "$port"; then
+  # No server answers: lock files left by a stopped server would block the start if their PID now belongs to another process.
+  rm -f "/var/run/postgresql/.s.PGSQL.$port.lock" "$donnees/postmaster.pid"
+  pg_ctlcluster "$version" main start
+fi
 su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\""
 su postgres -c "dropdb --if-exists $NORTE_BASE && createdb $NORTE_BASE"
 su postgres -c "psql -q -v ON_ERROR_STOP=1 -d $NORTE_BASE" < 002_norteRo/sql/schema.sql
