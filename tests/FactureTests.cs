@@ -130,6 +130,10 @@ namespace norteRo.Tests
             MetierFacture rembourse = Facturer(ctx, "no_membre", "ligvte", new[] { Vente(false, new[] { (-30m, 20m, "1") }, ("esp", -30m)) });
             Assert.AreEqual(-1, Colonne(rembourse, "sens"));
 
+            // un crédit 'ec' n'est pas un règlement réel : une vente réglée ainsi est de sens -1
+            MetierFacture aCredit = Facturer(ctx, "no_membre", "ligvte", new[] { Vente(false, Ligne120, ("ec", 120m)) });
+            Assert.AreEqual(-1, Colonne(aCredit, "sens"));
+
             MetierFacture vide = Facturer(ctx, "no_membre", "ligvte", new[] { Vente(false, new[] { (0m, 20m, "1") }, ("esp", 0m)) });
             Assert.AreEqual(0, Colonne(vide, "sens"));
 

@@ -45,9 +45,10 @@ namespace norteRo.Tests
                 a[i] = Id("INSERT INTO article (no_critmod, no_libtaille, no_magasin, stock, pamp) VALUES (@p0, @p1, @p2, @p3, @p4)", crit, t, mag, stock, pamp);
             }
             // livrés : 8 S + 4 M pendant la période, 6 S après ; vendus : 3 S pendant, 2 S après ; 128 : 3 M pendant, 4 S après ; 64 : 2 M après
-            foreach (var (date, s, m) in new[] { (new DateTime(2025, 2, 1), 8, 4), (apres, 6, 0) })
+            // annulés après la période, comptés ni en stock ni en valeur : 5 S livrés, 1 S reçu (128)
+            foreach (var (date, s, m, annule) in new[] { (new DateTime(2025, 2, 1), 8, 4, false), (apres, 6, 0, false), (apres, 5, 0, true) })
             {
-                long ent = Id("INSERT INTO entmvt (no_collection, no_magasin, maj, flag_type, date_ent) VALUES (@p0, @p1, 2, 1, @p2)", col, mag, date);
+                long ent = Id("INSERT INTO entmvt (no_collection, no_magasin, maj, flag_type, date_ent, annulation) VALUES (@p0, @p1, 2, 1, @p2, @p3)", col, mag, date, annule);
                 long lig = Id("INSERT INTO ligmvt (no_entmvt, no_critmod, qt_liv) VALUES (@p0, @p1, @p2)", ent, crit, s + m);
                 Sql("INSERT INTO detmvt (no_ligmvt, no_article, qt_liv, pa) VALUES (@p0, @p1, @p2, 20), (@p0, @p3, @p4, 30)", lig, a[0], s, a[1], m);
             }
@@ -56,10 +57,10 @@ namespace norteRo.Tests
             const string vente = "INSERT INTO detvte (no_article, date_vte, maj, qt_vte, pamp) VALUES (@p0, @p1, 2, @p2, @p3)";
             Sql(vente, a[0], avant, 3, 20);
             Sql(vente, a[0], apres, 2, 20);
-            foreach (var (type, date, art, qt, paht) in new[] { (128, new DateTime(2025, 2, 10), a[1], 3, 30), (128, apres, a[0], 4, 20), (64, apres, a[1], 2, 30) })
-                Sql("WITH m AS (INSERT INTO mvtmagasin (no_magasin, typeent, datevaleur, maj) VALUES (@p0, @p1, @p2, 2) RETURNING no_mvtmagasin), "
+            foreach (var (type, date, art, qt, paht, annule) in new[] { (128, new DateTime(2025, 2, 10), a[1], 3, 30, false), (128, apres, a[0], 4, 20, false), (64, apres, a[1], 2, 30, false), (128, apres, a[0], 1, 20, true) })
+                Sql("WITH m AS (INSERT INTO mvtmagasin (no_magasin, typeent, datevaleur, maj, annulation) VALUES (@p0, @p1, @p2, 2, @p6) RETURNING no_mvtmagasin), "
                     + "l AS (INSERT INTO mvtlig (no_mvtmagasin) SELECT no_mvtmagasin FROM m RETURNING no_mvtlig) "
-                    + "INSERT INTO mvtdet (no_mvtlig, no_article, t_typeent, t_datevaleur, qt_mvt, paht) SELECT no_mvtlig, @p3, @p1, @p2, @p4, @p5 FROM l", mag, type, date, art, qt, paht);
+                    + "INSERT INTO mvtdet (no_mvtlig, no_article, t_typeent, t_datevaleur, qt_mvt, paht) SELECT no_mvtlig, @p3, @p1, @p2, @p4, @p5 FROM l", mag, type, date, art, qt, paht, annule);
 
             object Vue(string vue, string valeurs, long classification) => Sql("SELECT string_agg(v, ' ' ORDER BY v) FROM (SELECT concat_ws(':', " + valeurs + ") v FROM _view_showroom_" + vue
                 + " WHERE (no_collection, no_marque, no_magasin, no_classification) = (@p0, @p1, @p2, @p3)) t", col, marque, mag, classification);

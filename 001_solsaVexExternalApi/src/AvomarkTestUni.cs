@@ -113,10 +113,11 @@ namespace solsaVex.ExternalApi
         [TestMethod]
         public void TestBootstrapTerminal()
         {
-            // This call ends the test before anything else runs.
-            Assert.Inconclusive("Amorçage désactivé. Cet appel ne fonctionne qu'une"
-                + " seule fois : passer AutoriserAmorcageTerminal à true uniquement"
-                + " quand vous êtes prêt.");
+            // While the switch is off, this call ends the test before anything else runs.
+            if (!AutoriserAmorcageTerminal)
+                Assert.Inconclusive("Amorçage désactivé. Cet appel ne fonctionne qu'une"
+                    + " seule fois : passer AutoriserAmorcageTerminal à true uniquement"
+                    + " quand vous êtes prêt.");
             var api = new AvomarkApi(Host, Username, Password, Terminal);
             var cfg = api.GetTerminalAutoConfiguration(Terminal);
             Assert.IsNotNull(cfg, "Aucune configuration retournée pour le terminal " + Terminal + ".");

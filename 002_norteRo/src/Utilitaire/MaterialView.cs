@@ -68,9 +68,9 @@ WITH critcollection as
 SELECT 
 COALESCE(SUM(a.pamp* a.stock),0) 
 + SUM(COALESCE((SELECT SUM(d.qt_vte * d.pamp) FROM detvte as d WHERE d.no_article = a.no_article and d.maj = 2 and d.date_vte > co.analysedatefin), 0))
-- SUM(COALESCE((SELECT SUM(d.qt_liv * d.pa) FROM detmvt as d LEFT JOIN ligmvt USING(no_ligmvt) LEFT JOIN entmvt as e USING(no_entmvt) WHERE d.no_article = a.no_article and e.maj = 2 and e.flag_type < 256 and e.date_ent > co.analysedatefin), 0))
-+ SUM(COALESCE((SELECT SUM(d.qt_mvt * d.paht) FROM mvtdet as d LEFT JOIN mvtlig USING(no_mvtlig) LEFT JOIN mvtmagasin as e USING(no_mvtmagasin) WHERE d.no_article = a.no_article and e.maj = 2 and e.typeent = 64 and e.datevaleur > co.analysedatefin), 0))
-- SUM(COALESCE((SELECT SUM(d.qt_mvt * d.paht) FROM mvtdet as d LEFT JOIN mvtlig USING(no_mvtlig) LEFT JOIN mvtmagasin as e USING(no_mvtmagasin) WHERE d.no_article = a.no_article and e.maj = 2 and e.typeent = 128 and e.datevaleur > co.analysedatefin), 0))
+- SUM(COALESCE((SELECT SUM(d.qt_liv * d.pa) FROM detmvt as d LEFT JOIN ligmvt USING(no_ligmvt) LEFT JOIN entmvt as e USING(no_entmvt) WHERE d.no_article = a.no_article and e.maj = 2 and e.flag_type < 256 and not e.annulation and e.date_ent > co.analysedatefin), 0))
++ SUM(COALESCE((SELECT SUM(d.qt_mvt * d.paht) FROM mvtdet as d LEFT JOIN mvtlig USING(no_mvtlig) LEFT JOIN mvtmagasin as e USING(no_mvtmagasin) WHERE d.no_article = a.no_article and e.maj = 2 and e.typeent = 64 and not e.annulation and e.datevaleur > co.analysedatefin), 0))
+- SUM(COALESCE((SELECT SUM(d.qt_mvt * d.paht) FROM mvtdet as d LEFT JOIN mvtlig USING(no_mvtlig) LEFT JOIN mvtmagasin as e USING(no_mvtmagasin) WHERE d.no_article = a.no_article and e.maj = 2 and e.typeent = 128 and not e.annulation and e.datevaleur > co.analysedatefin), 0))
 as pastock,
 COALESCE(SUM(a.stock), 0)
 + SUM(COALESCE((SELECT SUM(d.qt_vte) FROM detvte as d WHERE d.no_article = a.no_article and d.maj = 2 and d.date_vte > co.analysedatefin), 0))
@@ -147,7 +147,7 @@ GROUP BY a.no_magasin, co.no_collection, CASE WHEN cl1.t_niveau = 1 THEN cl1.no_
 
             ctx.SQLExecute(@"REFRESH MATERIALIZED VIEW _view_showroom_Hierarchie_vte");
 
-            // The COALESCE on date_vte keeps sizes with no sales inside the date filter, so they
+            // The date filter sits in the detvte join, so sizes with no sales inside the period
             // still appear with qte 0. Unlike the hierarchy views, this one groups by the raw
             // classification rather than its level-1 parent.
             ctx.SQLExecute(@"CREATE MATERIALIZED VIEW IF NOT EXISTS _view_showroom_vte_taille AS 
@@ -166,12 +166,12 @@ LEFT JOIN libtaille as lt USING(no_libtaille)
 LEFT JOIN modele as m USING(no_modele)
 LEFT JOIN classification as cl USING(no_classification)
 LEFT JOIN article as a ON(c.no_critmod = a.no_critmod and a.no_libtaille = lt.no_libtaille)
-LEFT JOIN detvte as d ON(d.no_article = a.no_article)
+LEFT JOIN detvte as d ON(d.no_article = a.no_article and d.date_vte >= co.analysedatedebut and d.date_vte <= co.analysedatefin)
 LEFT JOIN ligvte as l USING(no_ligvte)
 WHERE  COALESCE(d.date_vte, co.analysedatedebut)  >= co.analysedatedebut and  COALESCE(d.date_vte, co.analysedatefin) <= co.analysedatefin and c.no_saison = co.no_saison 
 GROUP BY a.no_magasin, co.no_collection, cl.no_classification, no_marque, lt.libelle");
 
-            ctx.SQLExecute(@"CREATE UNIQUE INDEX IF NOT EXISTS _view_showroom_vte_taille ON _view_showroom_vte_taille(no_collection, no_marque, no_magasin, no_classification);");
+            ctx.SQLExecute(@"CREATE UNIQUE INDEX IF NOT EXISTS index_view_showroom_vte_taille ON _view_showroom_vte_taille(no_collection, no_marque, no_magasin, no_classification, taille);");
 
             ctx.SQLExecute(@"REFRESH MATERIALIZED VIEW _view_showroom_vte_taille");
         }

@@ -244,7 +244,7 @@ namespace norteRo.Metier.Mouvement
                         {
                             // Sums the payments, leaving out the deposit, credit and eh types. If
                             // that sum is null or not above zero, "sens" is set to -1.
-                            decimal? mntapresac = (decimal?)e.ContexteMetier.SQLReader(String.Format("SELECT sum(rg) FROM modreg as rg LEFT JOIN reglement as r USING(no_reglement) LEFT JOIN ligvte as l USING(no_ligvte) WHERE rg.no_ligvte IN({0})  and r.type_reg NOT IN('eh', 'rc', 'rr', 'rp', 'ep', 'er', 'epa' , 'era')", StringSQL.GenerationIN(_DicLigVte.Keys)));
+                            decimal? mntapresac = (decimal?)e.ContexteMetier.SQLReader(String.Format("SELECT sum(rg) FROM modreg as rg LEFT JOIN reglement as r USING(no_reglement) LEFT JOIN ligvte as l USING(no_ligvte) WHERE rg.no_ligvte IN({0})  and r.type_reg NOT IN('eh', 'ec', 'rc', 'rr', 'rp', 'ep', 'er', 'epa' , 'era')", StringSQL.GenerationIN(_DicLigVte.Keys)));
                             if (mntapresac == null || mntapresac <= 0)
                             {
                                 _Facture["sens"] = -1;
@@ -759,7 +759,7 @@ ORDER BY no_ligvte, e.no_magasin, no_detvte", StringSQL.GenerationIN(_DicLigVte.
 FROM facturelig as l
 LEFT JOIN facturelien as fl USING(no_facturelien)
 WHERE  fl.no_facture = {0} 
-ORDER BY fl.no_ligvte, fl.no_magasin, l.no_mvtdet", GetFactureNoLastFacture());
+ORDER BY fl.no_mvtmagasin, fl.no_magasin, l.no_mvtdet", GetFactureNoLastFacture());
                     else
                         s = String.Format(@"SELECT no_mvtmagasin, mm.no_magasin, no_mvtdet, qt_mvt * -t_sens as qt_vte, pvht as pvuht, pvht * qt_mvt * -t_sens as pvtht, pvttc as pvuttc, qt_mvt * pvttc * -t_sens as pvtttc,  t_tva * qt_mvt * -t_sens as tva, t_taxe1 as taxe1, t_taxe2 as taxe2,
                        mm.datevaleur as dateliv, (SELECT code FROM code LEFT JOIN critcode as cc USING(no_code) WHERE cc.no_critmod = a.no_critmod and cc.no_libtaille = a.no_libtaille and (type < 2 or type >= 14) ORDER BY type desc LIMIT 1) as code, m.unite, m.tailleenachat as tailleunite, m.code_modele, n1.libelle as niveau1, n2.libelle as niveau2, n3.libelle as niveau3, n4.libelle as niveau4, c1.libelle as categorie1, c2.libelle as categorie2, c3.libelle as categorie3, c4.libelle as categorie4, lt.libelle as taille, coderef(m.coderef, c.coderef) as coderef, ma.nom as marque, cl.t_coderef as codeclass, cl.libelle as libelleclass, m.libelle || ' ' || c.libelle as libligne, t_code_tva as code_tva 
