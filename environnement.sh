@@ -22,7 +22,7 @@ if ! pg_isready -q -h /var/run/postgresql -p "$port"; then
 fi
 su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\""
 su postgres -c "dropdb --if-exists $NORTE_BASE && createdb $NORTE_BASE"
-su postgres -c "psql -q -v ON_ERROR_STOP=1 -d $NORTE_BASE" < 002_norteRo/sql/schema.sql
+su postgres -c "psql -q -v ON_ERROR_STOP=1 -d $NORTE_BASE" < norteRo/sql/schema.sql
 
 dotnet build norteRo.slnx -v q -nologo
 dotnet stubs/AvomarkServeur/bin/Debug/net10.0/AvomarkServeur.dll > /dev/null &

@@ -1,5 +1,5 @@
 // Stand-in du service REST de fidélité Avomark (injoignable d'ici), pour les tests et l'exemple :
-// il répond au client AvomarkApi (001_solsaVexExternalApi/src/AvomarkApi.cs). État en mémoire, chargé
+// il répond au client AvomarkApi (solsaVexExternalApi/src/AvomarkApi.cs). État en mémoire, chargé
 // au démarrage depuis donnees.json ; ce n'est PAS le vrai service. Écoute sur 127.0.0.1:$AVOMARK_PORT (5080).
 using System.Globalization;
 using System.Net;

@@ -1,4 +1,4 @@
--- Données d'exemple pour 002_norteRo/sql/schema.sql : une vente (ticket 1, ligne 1, détail 1)
+-- Données d'exemple pour norteRo/sql/schema.sql : une vente (ticket 1, ligne 1, détail 1)
 -- et un mouvement de stock (mvtmagasin 1), avec le référentiel produit complet, une collection,
 -- une commande et une livraison fournisseur (pour les vues du showroom).
 -- Clés explicites (toutes = 1 sauf mention) ; les séquences sont recalées à la fin.
