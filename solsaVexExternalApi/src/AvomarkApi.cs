@@ -113,7 +113,7 @@ namespace solsaVex.ExternalApi
         }
 
         /// <summary>
-        /// Construit un solvaNix Avomark à partir des paramètres métier (UserParams).
+        /// Construit un client Avomark à partir des paramètres métier (UserParams).
         /// </summary>
         public static AvomarkApi CreateFromParams(ContexteMetier ContexteMetier, bool authenticate = true)
         {

@@ -277,9 +277,9 @@ namespace solsaVex.ExternalApi
             Assert.IsFalse(string.IsNullOrEmpty(nouvelleCarte.Number));
 
             // relecture par le numéro de carte
-            var aV = api.GetCardByNumber(nouvelleCarte.Number);
-            Assert.IsNotNull(aV);
-            Assert.AreEqual(nouvelleCarte.Number, aV.Number);
+            var carteRelue = api.GetCardByNumber(nouvelleCarte.Number);
+            Assert.IsNotNull(carteRelue);
+            Assert.AreEqual(nouvelleCarte.Number, carteRelue.Number);
 
             // mise à jour partielle (liste de réécritures)
             api.UpdateCustomer(cree.Id.Value.ToString(), new List<AvomarkApi.PatchOperation>

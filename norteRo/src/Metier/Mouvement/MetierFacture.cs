@@ -51,9 +51,9 @@ namespace norteRo.Metier.Mouvement
                     _DicMvtMagasin.Add(Int64.Parse(mvtlig["no_mvtmagasin"].ToString()), mvtlig.MagicNumber);
                 }
                 TClassTables ligvte = _Facture.GetTables("ligvtefacture");
-                foreach (TClassTable ligmvt in ligvte)
+                foreach (TClassTable ligvtelig in ligvte)
                 {
-                    _DicLigVte.Add(Int64.Parse(ligmvt["no_ligvte"].ToString()), ligmvt.MagicNumber);
+                    _DicLigVte.Add(Int64.Parse(ligvtelig["no_ligvte"].ToString()), ligvtelig.MagicNumber);
                 }
                 // The checks are ordered: family beats member, member beats shop, shop beats
                 // company. When no receiver field is set, the default is Client.
@@ -152,9 +152,9 @@ namespace norteRo.Metier.Mouvement
                     // Existing per-rate rows are deleted, and the rows for the new invoice are
                     // rebuilt from scratch below.
                     TClassTables tvafactures = _Facture.GetTables("tvafacture");
-                    foreach (TClassTable cpttva in tvafactures)
+                    foreach (TClassTable tvafacture in tvafactures)
                     {
-                        cpttva.Delete();
+                        tvafacture.Delete();
                     }
                     // -1 on a cancellation. It flips the sign of every per-rate row as that row is
                     // accumulated, and of the header totals at the end.
@@ -325,11 +325,11 @@ namespace norteRo.Metier.Mouvement
                                     // a payment of -10 adds 10 to pvtttc.
                                     case "eh":
                                         TClassTable row = null;
-                                        decimal key = 1;
+                                        decimal value = 1;
                                         if (!dictvafacture.ContainsKey("0"))
                                         {
                                             row = tvafactures.AddNewClassTable();
-                                            row["taxe1"] = key;
+                                            row["taxe1"] = value;
                                             row["code_tva"] = "0";
                                             dictvafacture.Add("0", row);
                                         }
@@ -750,18 +750,18 @@ ORDER BY no_ligvte, e.no_magasin, no_detvte", StringSQL.GenerationIN(_DicLigVte.
                 // null movement number is treated as a group of its own.
                 if (_DicMvtMagasin.Count > 0)
                 {
-                    long? oldno_ligne = 0;
-                    string s = "";
+                    long? oldno_mvtmagasin = 0;
+                    string fromSql = "";
 
                     if (Annulation)
-                        s = String.Format(@"SELECT fl.no_mvtmagasin, fl.no_magasin, l.no_mvtdet, l.qt_vte, l.pvuht, l.pvtht, l.pvuttc, l.pvtttc,l.tva, l.taxe1, l.taxe2, l.dateliv, l.code, 
+                        fromSql = String.Format(@"SELECT fl.no_mvtmagasin, fl.no_magasin, l.no_mvtdet, l.qt_vte, l.pvuht, l.pvtht, l.pvuttc, l.pvtttc,l.tva, l.taxe1, l.taxe2, l.dateliv, l.code, 
                      l.ecotaxe, l.ecotaxeht, l.ecotaxettc, l.taxe1_1, l.taxe1_2, l.valeur_taxe1_1, l.valeur_taxe1_2, l.unite, l.code_modele, l.niveau1, l.niveau2, l.niveau3, l.niveau4, l.categorie1, l.categorie2, l.categorie3, l.categorie4, l.taille, l.coderef, l.marque, l.codeclassification as codeclass, l.classificationlibelle as libelleclass, l.libelleproduit as libligne, l.remiseht, l.remisettc, l.code_tva
 FROM facturelig as l
 LEFT JOIN facturelien as fl USING(no_facturelien)
 WHERE  fl.no_facture = {0} 
 ORDER BY fl.no_mvtmagasin, fl.no_magasin, l.no_mvtdet", GetFactureNoLastFacture());
                     else
-                        s = String.Format(@"SELECT no_mvtmagasin, mm.no_magasin, no_mvtdet, qt_mvt * -t_sens as qt_vte, pvht as pvuht, pvht * qt_mvt * -t_sens as pvtht, pvttc as pvuttc, qt_mvt * pvttc * -t_sens as pvtttc,  t_tva * qt_mvt * -t_sens as tva, t_taxe1 as taxe1, t_taxe2 as taxe2,
+                        fromSql = String.Format(@"SELECT no_mvtmagasin, mm.no_magasin, no_mvtdet, qt_mvt * -t_sens as qt_vte, pvht as pvuht, pvht * qt_mvt * -t_sens as pvtht, pvttc as pvuttc, qt_mvt * pvttc * -t_sens as pvtttc,  t_tva * qt_mvt * -t_sens as tva, t_taxe1 as taxe1, t_taxe2 as taxe2,
                        mm.datevaleur as dateliv, (SELECT code FROM code LEFT JOIN critcode as cc USING(no_code) WHERE cc.no_critmod = a.no_critmod and cc.no_libtaille = a.no_libtaille and (type < 2 or type >= 14) ORDER BY type desc LIMIT 1) as code, m.unite, m.tailleenachat as tailleunite, m.code_modele, n1.libelle as niveau1, n2.libelle as niveau2, n3.libelle as niveau3, n4.libelle as niveau4, c1.libelle as categorie1, c2.libelle as categorie2, c3.libelle as categorie3, c4.libelle as categorie4, lt.libelle as taille, coderef(m.coderef, c.coderef) as coderef, ma.nom as marque, cl.t_coderef as codeclass, cl.libelle as libelleclass, m.libelle || ' ' || c.libelle as libligne, t_code_tva as code_tva 
 FROM mvtdet 
 LEFT JOIN article as a USING(no_article)
@@ -783,15 +783,15 @@ LEFT JOIN mvtmagasin as mm USING(no_mvtmagasin)
 WHERE no_mvtmagasin IN({0})
 ORDER BY no_mvtmagasin, mm.no_magasin, no_mvtdet", StringSQL.GenerationIN(_DicMvtMagasin.Keys));
 
-                    (e).ContexteMetier.SQLReader(s, delegate(SQLReaderResult data)
+                    e.ContexteMetier.SQLReader(fromSql, delegate(SQLReaderResult data)
                     {
                         long? no_mvtmagasin = null;
                         if (!data.DataReader.IsDBNull(0))
                             no_mvtmagasin = data.DataReader.GetInt64(0);
 
-                        if (oldno_ligne != no_mvtmagasin)
+                        if (oldno_mvtmagasin != no_mvtmagasin)
                         {
-                            oldno_ligne = no_mvtmagasin;
+                            oldno_mvtmagasin = no_mvtmagasin;
 
                             // A fresh placeholder is made every time the movement changes. Unlike
                             // sale lines, links are not looked up in a map, so ordering by
