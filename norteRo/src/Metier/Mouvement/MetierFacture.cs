@@ -210,16 +210,16 @@ namespace norteRo.Metier.Mouvement
                             // Per-rate rows are signed as they are accumulated. For example, a
                             // remisettc of 5.00 on the original invoice becomes -5.00 on the
                             // cancelling row.
-                            row["remisettc"] = (decimal)row["remisettc"] + (decimal)coefannulation * data.DataReader.GetDecimal(4);
-                            row["remiseht"] = (decimal)row["remiseht"] + (decimal)coefannulation * data.DataReader.GetDecimal(5);
-                            row["remiseartttc"] = (decimal)row["remiseartttc"] + (decimal)coefannulation * data.DataReader.GetDecimal(6);
-                            row["remiseartht"] = (decimal)row["remiseartht"] + (decimal)coefannulation * data.DataReader.GetDecimal(7);
-                            row["tva"] = (decimal)row["tva"] + (decimal)coefannulation * data.DataReader.GetDecimal(8);
+                            row["remisettc"] = (decimal)row["remisettc"] + coefannulation * data.DataReader.GetDecimal(4);
+                            row["remiseht"] = (decimal)row["remiseht"] + coefannulation * data.DataReader.GetDecimal(5);
+                            row["remiseartttc"] = (decimal)row["remiseartttc"] + coefannulation * data.DataReader.GetDecimal(6);
+                            row["remiseartht"] = (decimal)row["remiseartht"] + coefannulation * data.DataReader.GetDecimal(7);
+                            row["tva"] = (decimal)row["tva"] + coefannulation * data.DataReader.GetDecimal(8);
                             tva += data.DataReader.GetDecimal(8);
-                            row["ecotaxeht"] = (decimal)row["ecotaxeht"] + (decimal)coefannulation * data.DataReader.GetDecimal(9);
-                            row["ecotaxettc"] = (decimal)row["ecotaxettc"] + (decimal)coefannulation * data.DataReader.GetDecimal(10);
-                            row["pvtttc"] = (decimal)row["pvtttc"] + (decimal)coefannulation * data.DataReader.GetDecimal(1);
-                            row["pvtht"] = (decimal)row["pvtht"] + (decimal)coefannulation * data.DataReader.GetDecimal(0);
+                            row["ecotaxeht"] = (decimal)row["ecotaxeht"] + coefannulation * data.DataReader.GetDecimal(9);
+                            row["ecotaxettc"] = (decimal)row["ecotaxettc"] + coefannulation * data.DataReader.GetDecimal(10);
+                            row["pvtttc"] = (decimal)row["pvtttc"] + coefannulation * data.DataReader.GetDecimal(1);
+                            row["pvtht"] = (decimal)row["pvtht"] + coefannulation * data.DataReader.GetDecimal(0);
                             remisettc += data.DataReader.GetDecimal(4) + data.DataReader.GetDecimal(6);
                             remiseht += data.DataReader.GetDecimal(5) + data.DataReader.GetDecimal(7);
                         });
@@ -293,15 +293,15 @@ namespace norteRo.Metier.Mouvement
                                 else
                                     row = dictvafacture[key];
 
-                                row["remisettc"] = (decimal)row["remisettc"] + (decimal)coefannulation * data.DataReader.GetDecimal(4);
-                                row["remiseht"] = (decimal)row["remiseht"] + (decimal)coefannulation * data.DataReader.GetDecimal(5);
-                                row["remiseartttc"] = (decimal)row["remiseartttc"] + (decimal)coefannulation * data.DataReader.GetDecimal(6);
-                                row["remiseartht"] = (decimal)row["remiseartht"] + (decimal)coefannulation * data.DataReader.GetDecimal(7);
-                                row["tva"] = (decimal)row["tva"] + (decimal)coefannulation * data.DataReader.GetDecimal(8);
-                                row["ecotaxeht"] = (decimal)row["ecotaxeht"] + (decimal)coefannulation * data.DataReader.GetDecimal(9);
-                                row["ecotaxettc"] = (decimal)row["ecotaxettc"] + (decimal)coefannulation * data.DataReader.GetDecimal(10);
-                                row["pvtttc"] = (decimal)row["pvtttc"] + (decimal)coefannulation * data.DataReader.GetDecimal(1);
-                                row["pvtht"] = (decimal)row["pvtht"] + (decimal)coefannulation * data.DataReader.GetDecimal(0);
+                                row["remisettc"] = (decimal)row["remisettc"] + coefannulation * data.DataReader.GetDecimal(4);
+                                row["remiseht"] = (decimal)row["remiseht"] + coefannulation * data.DataReader.GetDecimal(5);
+                                row["remiseartttc"] = (decimal)row["remiseartttc"] + coefannulation * data.DataReader.GetDecimal(6);
+                                row["remiseartht"] = (decimal)row["remiseartht"] + coefannulation * data.DataReader.GetDecimal(7);
+                                row["tva"] = (decimal)row["tva"] + coefannulation * data.DataReader.GetDecimal(8);
+                                row["ecotaxeht"] = (decimal)row["ecotaxeht"] + coefannulation * data.DataReader.GetDecimal(9);
+                                row["ecotaxettc"] = (decimal)row["ecotaxettc"] + coefannulation * data.DataReader.GetDecimal(10);
+                                row["pvtttc"] = (decimal)row["pvtttc"] + coefannulation * data.DataReader.GetDecimal(1);
+                                row["pvtht"] = (decimal)row["pvtht"] + coefannulation * data.DataReader.GetDecimal(0);
 
                                 //contrôle mode ecole
                                 if (data.DataReader.GetBoolean(11) != e.ContexteMetier.ModeEcoleCaisse)
@@ -344,11 +344,11 @@ namespace norteRo.Metier.Mouvement
                                         row["tva"] = (decimal)row["tva"] + decimal.Zero;
                                         row["ecotaxeht"] = (decimal)row["ecotaxeht"] + decimal.Zero;
                                         row["ecotaxettc"] = (decimal)row["ecotaxettc"] + decimal.Zero;
-                                        row["pvtttc"] = (decimal)row["pvtttc"] + ((decimal)(coefannulation * -1)) * data.DataReader.GetDecimal(0);
-                                        row["pvtht"] = (decimal)row["pvtht"] + ((decimal)(coefannulation * -1)) * data.DataReader.GetDecimal(0);
+                                        row["pvtttc"] = (decimal)row["pvtttc"] - coefannulation * data.DataReader.GetDecimal(0);
+                                        row["pvtht"] = (decimal)row["pvtht"] - coefannulation * data.DataReader.GetDecimal(0);
 
-                                        pvtttc += ((decimal)(coefannulation * -1)) * data.DataReader.GetDecimal(0);
-                                        pvtht += ((decimal)(coefannulation * -1)) * data.DataReader.GetDecimal(0);
+                                        pvtttc -= coefannulation * data.DataReader.GetDecimal(0);
+                                        pvtht -= coefannulation * data.DataReader.GetDecimal(0);
                                         
                                         cpt++;
                                         break;
@@ -426,10 +426,10 @@ namespace norteRo.Metier.Mouvement
                                     else
                                         row = dictvafacture[key];
 
-                                    row["tva"] = (decimal)row["tva"] + (decimal)coefannulation * data.DataReader.GetDecimal(4);
+                                    row["tva"] = (decimal)row["tva"] + coefannulation * data.DataReader.GetDecimal(4);
                                     tva += data.DataReader.GetDecimal(4);
-                                    row["pvtttc"] = (decimal)row["pvtttc"] + (decimal)coefannulation * data.DataReader.GetDecimal(1);
-                                    row["pvtht"] = (decimal)row["pvtht"] + (decimal)coefannulation * data.DataReader.GetDecimal(0);
+                                    row["pvtttc"] = (decimal)row["pvtttc"] + coefannulation * data.DataReader.GetDecimal(1);
+                                    row["pvtht"] = (decimal)row["pvtht"] + coefannulation * data.DataReader.GetDecimal(0);
 
                                 }
                                 else
@@ -456,8 +456,8 @@ namespace norteRo.Metier.Mouvement
                                         row = dictvafacture[key];
 
                                     tva += 0;
-                                    row["pvtttc"] = (decimal)row["pvtttc"] + (decimal)coefannulation * data.DataReader.GetDecimal(0);
-                                    row["pvtht"] = (decimal)row["pvtht"] + (decimal)coefannulation * data.DataReader.GetDecimal(0);
+                                    row["pvtttc"] = (decimal)row["pvtttc"] + coefannulation * data.DataReader.GetDecimal(0);
+                                    row["pvtht"] = (decimal)row["pvtht"] + coefannulation * data.DataReader.GetDecimal(0);
                                     
                                 }
                             });
@@ -475,7 +475,7 @@ namespace norteRo.Metier.Mouvement
                     // The fees are computed here for a new invoice. This call can change pvtht,
                     // pvtttc and tva through ref. A cancellation only negates the fees it copied.
                     if (!Annulation)
-                        this.Frais = (decimal)coefannulation * CalculFrais(e.ContexteMetier, (TypeFacture)_Facture["type"], ref pvtht, ref pvtttc, ref tva, (Int32)_Facture["sens"], fraismanuel.Value, coefannulation, dictvafacture);
+                        this.Frais = coefannulation * CalculFrais(e.ContexteMetier, (TypeFacture)_Facture["type"], ref pvtht, ref pvtttc, ref tva, (Int32)_Facture["sens"], fraismanuel.Value, coefannulation, dictvafacture);
                     else
                         this.Frais = -Frais;
 
@@ -497,20 +497,20 @@ namespace norteRo.Metier.Mouvement
 
                     // Header totals take the cancellation sign once here, because they were added
                     // unsigned above.
-                    _Facture["pvtht"] = (decimal)coefannulation * pvtht;
-                    _Facture["tva"] = (decimal)coefannulation * tva;
-                    _Facture["pvtttc"] = (decimal)coefannulation * pvtttc;
-                    _Facture["ecotaxeht"] = (decimal)coefannulation * ecotaxeht;
-                    _Facture["ecotaxettc"] = (decimal)coefannulation * ecotaxettc;
-                    _Facture["acompte"] = (decimal)coefannulation * acompte;
-                    _Facture["remisettc"] = (decimal)coefannulation * remisettc;
-                    _Facture["remiseht"] = (decimal)coefannulation * remiseht;
+                    _Facture["pvtht"] = coefannulation * pvtht;
+                    _Facture["tva"] = coefannulation * tva;
+                    _Facture["pvtttc"] = coefannulation * pvtttc;
+                    _Facture["ecotaxeht"] = coefannulation * ecotaxeht;
+                    _Facture["ecotaxettc"] = coefannulation * ecotaxettc;
+                    _Facture["acompte"] = coefannulation * acompte;
+                    _Facture["remisettc"] = coefannulation * remisettc;
+                    _Facture["remiseht"] = coefannulation * remiseht;
                     // A Normal invoice's net amount is the credit. Other types use fees plus
                     // signed TTC.
                     if ((Int32)_Facture["type"] == (int)TypeFacture.Normal)
-                        this._Facture["montantnet"] = (decimal)coefannulation * credit;
+                        this._Facture["montantnet"] = coefannulation * credit;
                     else
-                        this._Facture["montantnet"] = Frais + (decimal)coefannulation * pvtttc;
+                        this._Facture["montantnet"] = Frais + coefannulation * pvtttc;
                     this._Facture["montantpartaux"] = partaux.ToString().TrimEnd('|');
                     // When nothing is due, the due date is the creation date. Otherwise it is
                     // pushed to at least one day after creation.
@@ -689,7 +689,7 @@ ORDER BY no_ligvte, e.no_magasin, no_detvte", StringSQL.GenerationIN(_DicLigVte.
                             data.DataReader.GetString(data.DataReader.GetOrdinal("garantielegale")),
                             data.DataReader.GetString(data.DataReader.GetOrdinal("garantiedure")),
                             data.DataReader.GetBoolean(data.DataReader.GetOrdinal("service")),
-                            null, new long?(data.DataReader.GetInt64(data.DataReader.GetOrdinal("no_detvte")))));
+                            null, data.DataReader.GetInt64(data.DataReader.GetOrdinal("no_detvte"))));
 
                     });
                     // Payments other than deposits and credits. Flag 4096 excludes payment types
